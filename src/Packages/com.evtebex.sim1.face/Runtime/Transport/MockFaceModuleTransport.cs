@@ -37,6 +37,7 @@ namespace Evtebex.SIM1.Face.Transport
         private readonly List<int> _users = new List<int>();
         private readonly Dictionary<int, MockUser> _userTable = new Dictionary<int, MockUser>();
         private int _nextUserId;
+        private int _uploadUserId;
         private bool _isOpen;
 
         public override bool IsOpen => _isOpen;
@@ -114,6 +115,7 @@ namespace Evtebex.SIM1.Face.Transport
                 case FaceCommandId.Enroll:
                 case FaceCommandId.EnrollSingle:
                 case FaceCommandId.EnrollIntegrated:
+                case FaceCommandId.EnrollSnapFaceImage:
                     HandleEnroll(packet, cmd);
                     break;
                 case FaceCommandId.EnrollWithPhoto:
@@ -195,10 +197,18 @@ namespace Evtebex.SIM1.Face.Transport
 
         private void HandleEnrollWithData(FacePacket packet, FaceCommandId cmd)
         {
+            // Data packets carry their chunk index (1, 2, ...) where the init packet has 0, 0.
+            if (packet.Data.Length >= 2 && (packet.Data[0] | packet.Data[1]) != 0)
+            {
+                Reply(cmd, FaceResultCode.Success, BuildReply(_uploadUserId));
+                return;
+            }
+
             int userId;
             if (cmd != FaceCommandId.EnrollWithPhotoAndId || packet.Data.Length < 4) userId = _nextUserId++;
             else userId = (packet.Data[2] << 8) | packet.Data[3];
             if (!_users.Contains(userId)) _users.Add(userId);
+            _uploadUserId = userId;
             _userTable[userId] = new MockUser { Name = ParseEnrollNameFromPacket(packet.Data, cmd), Admin = false };
             Reply(cmd, FaceResultCode.Success, BuildReply(userId));
         }
