@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Evtebex.SIM1.Face.Core;
 using Evtebex.SIM1.Face.Transport;
@@ -21,7 +22,9 @@ namespace Evtebex.SIM1.Face.Tests
         public readonly FaceModuleCallbackAdapter Face;
         private readonly GameObject m_gameObject = new GameObject("FaceModule");
 
-        static FaceHost()
+        /// <summary>The engine's load step, before any test, as a player runs it before the first scene.</summary>
+        [ModuleInitializer]
+        internal static void RunLoadMethods()
         {
             EngineLoop.RunLoadMethods();
         }
