@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Evtebex.SIM1.Face.Core;
 using Evtebex.SIM1.Face.Transport;
 using UnityEngine;
@@ -78,6 +79,25 @@ namespace Evtebex.SIM1.Face.Tests
                 EngineLoop.RunFrame();
                 Thread.Sleep(5);
             }
+        }
+
+        /// <summary>Starts a call as game code under Unity's main-thread context does: its awaits resume in a later frame.</summary>
+        public static Task<T> StartInGameContext<T>(Func<Task<T>> call)
+        {
+            SynchronizationContext.SetSynchronizationContext(new NextFrameContext());
+            try
+            {
+                return call();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(null);
+            }
+        }
+
+        private sealed class NextFrameContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback callback, object state) => FaceModuleMainThreadDispatcher.Post(() => callback(state));
         }
 
         public void Dispose()

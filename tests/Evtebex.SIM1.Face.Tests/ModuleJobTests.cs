@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Evtebex.SIM1.Face.Commands;
 using Evtebex.SIM1.Face.Models;
 using Evtebex.SIM1.Face.Protocol;
@@ -133,11 +134,16 @@ namespace Evtebex.SIM1.Face.Tests
         }
 
         [Fact]
-        public void Snapshots_ArriveAsBytesUserIdAndTexture()
+        public async Task Snapshots_ArriveAsBytesUserIdAndTexture()
         {
             using var host = new FaceHost();
             FaceImageResult image = host.Call<FaceImageResult>(host.Face.SnapUploadImage);
             Assert.Equal((72, 1, 1), (image.Bytes.Length, image.Texture.width, image.Texture.height));
+            Task<FaceImageResult> early = FaceHost.StartInGameContext(host.Manager.Images.SnapUploadImageAsync);
+            for (int i = 0; i < 2; i++)
+                host.Mock.Tick();
+            FaceHost.RunFramesUntil(() => early.IsCompleted);
+            Assert.Equal(image.Bytes, (await early).Bytes);
 
             FaceImageResult face = host.Call<FaceImageResult>(host.Face.SnapUploadFaceImage);
             Assert.Equal((1, 72), (face.UserId, face.Bytes.Length));
@@ -165,11 +171,17 @@ namespace Evtebex.SIM1.Face.Tests
         }
 
         [Fact]
-        public void FeatureTemplates_AreReadAndWrittenAsANewUser()
+        public async Task FeatureTemplates_AreReadAndWrittenAsANewUser()
         {
             using var host = new FaceHost();
             byte[] template = host.Call<byte[]>((ok, error) => host.Face.ReadFeature(1, FeatureType.ColorFace, ok, error));
             Assert.Equal(Enumerable.Range(0, 512).Select(i => (byte)i), template);
+            // The reply and its three data packets in one read, before the awaiting code resumes.
+            Task<byte[]> read = FaceHost.StartInGameContext(() => host.Manager.Features.ReadFeatureAsync(1, FeatureType.ColorFace));
+            for (int i = 0; i < 4; i++)
+                host.Mock.Tick();
+            FaceHost.RunFramesUntil(() => read.IsCompleted);
+            Assert.Equal(template, await read);
 
             FaceEnrollResult written = host.Call<FaceEnrollResult>((ok, error) =>
                 host.Face.WriteFeature(new byte[600], FeatureType.ColorFace, "Gina", ok, error));

@@ -1,8 +1,11 @@
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using Evtebex.SIM1.Face.Core;
 using Evtebex.SIM1.Face.Protocol;
+using Evtebex.SIM1.Face.Transport;
 using Xunit;
 
 namespace Evtebex.SIM1.Face.Tests
@@ -11,7 +14,7 @@ namespace Evtebex.SIM1.Face.Tests
     public class SerialJobTests
     {
         [Fact]
-        public void SerialConnection_CarriesNotesAndRawBytes_AndTypedCommandsStopAtTheLicenceCheck()
+        public void SerialConnection_CarriesNotesAndRawBytes_TypedCommandsStopAtTheLicenceCheck_AndReadErrorsArriveInAFrame()
         {
             string dir = Directory.CreateTempSubdirectory("sim1-pty").FullName;
             string modulePort = Path.Combine(dir, "module"), gamePort = Path.Combine(dir, "game");
@@ -39,6 +42,17 @@ namespace Evtebex.SIM1.Face.Tests
                 FaceLicenseManager.Reset();
                 Assert.Contains(FaceLicenseManager.LicenseFileName, host.Error<string>(host.Face.GetVersion));
                 Assert.Equal(FaceLicenseStatus.MissingFile, FaceLicenseManager.Status);
+                host.Call(host.Face.Close);
+
+                // A read error on the reader thread reaches OnError in a frame, on the game's thread.
+                var transport = new SerialPortTransport(gamePort, 115200);
+                var errorThreads = new List<int>();
+                transport.OnError += message => errorThreads.Add(Environment.CurrentManagedThreadId);
+                host.Call((ok, error) => host.Face.ConfigureTransport(transport, ok, error));
+                host.Call(host.Face.Open);
+                socat.Kill();
+                FaceHost.RunFramesUntil(() => errorThreads.Count > 0);
+                Assert.Equal(Environment.CurrentManagedThreadId, errorThreads[0]);
                 host.Call(host.Face.Close);
             }
             finally

@@ -37,6 +37,7 @@ namespace Evtebex.SIM1.Face.Transport
     {
         private readonly object _queueLock = new object();
         private readonly Queue<byte[]> _queue = new Queue<byte[]>();
+        private readonly Queue<string> _errors = new Queue<string>();
         private SerialPort _port;
         private Thread _thread;
         private volatile bool _running;
@@ -88,7 +89,11 @@ namespace Evtebex.SIM1.Face.Transport
             }
             catch (Exception ex) { RaiseError(ex.Message); }
 
-            lock (_queueLock) _queue.Clear();
+            lock (_queueLock)
+            {
+                _queue.Clear();
+                _errors.Clear();
+            }
         }
 
         public override void Send(byte[] bytes)
@@ -102,9 +107,16 @@ namespace Evtebex.SIM1.Face.Transport
             while (true)
             {
                 byte[] payload = null;
+                string error = null;
                 lock (_queueLock)
                 {
                     if (_queue.Count > 0) payload = _queue.Dequeue();
+                    else if (_errors.Count > 0) error = _errors.Dequeue();
+                }
+                if (error != null)
+                {
+                    RaiseError(error);
+                    continue;
                 }
                 if (payload == null) return;
                 RaiseBytesReceived(payload);
@@ -130,7 +142,7 @@ namespace Evtebex.SIM1.Face.Transport
                 }
                 catch (Exception ex)
                 {
-                    RaiseError(ex.Message);
+                    lock (_queueLock) _errors.Enqueue(ex.Message);
                     Thread.Sleep(50);
                 }
             }

@@ -27,16 +27,16 @@ namespace Evtebex.SIM1.Face.Commands
             payload.Add(0);
             FaceProtocolEncoding.AddUInt16(payload, userId);
             payload.Add((byte)type);
-            FaceReply reply = await CommandService.SendCommandAsync(FaceCommandId.ReadFeature, payload.ToArray(), BulkTimeoutMilliseconds);
-            BigEndianByteReader reader = new BigEndianByteReader(reply.Data, 0);
-            int length = reader.Remaining >= 4 ? (int)reader.ReadUInt32() : 0;
-
             m_Session = new FaceFeatureTransferSession
             {
                 FeatureType = type,
-                ExpectedLength = length,
                 NextSeq = 1
             };
+
+            FaceReply reply = await CommandService.SendCommandAsync(FaceCommandId.ReadFeature, payload.ToArray(), BulkTimeoutMilliseconds);
+            BigEndianByteReader reader = new BigEndianByteReader(reply.Data, 0);
+            int length = reader.Remaining >= 4 ? (int)reader.ReadUInt32() : 0;
+            m_Session.ExpectedLength = length;
 
             await WaitForTransferAsync(m_Session, BulkTimeoutMilliseconds);
             return m_Session.IsComplete ? m_Session.ToArray() : Array.Empty<byte>();

@@ -76,6 +76,13 @@ namespace Evtebex.SIM1.Face.Commands
 
         private async Task<FaceImageResult> ReadImageCommandAsync(FaceCommandId command, byte[] payload)
         {
+            FaceImageTransferSession session = new FaceImageTransferSession
+            {
+                CommandId = command,
+                NextSeq = 1
+            };
+            m_Sessions[command] = session;
+
             FaceReply reply = await CommandService.SendCommandAllowFailureAsync(command, payload, 20000);
             FaceImageResult result = new FaceImageResult { ResultCode = reply.ResultCode };
             if (!reply.Success)
@@ -83,18 +90,11 @@ namespace Evtebex.SIM1.Face.Commands
                 return result;
             }
 
-            FaceImageTransferSession session = null;
             if (reply.Data.Length >= 4)
             {
                 BigEndianByteReader reader = new BigEndianByteReader(reply.Data, 0);
                 int expectedLength = (int)reader.ReadUInt32();
-                session = new FaceImageTransferSession
-                {
-                    CommandId = command,
-                    ExpectedLength = expectedLength,
-                    NextSeq = 1
-                };
-                m_Sessions[command] = session;
+                session.ExpectedLength = expectedLength;
             }
 
             if (reply.Data.Length >= 6)
