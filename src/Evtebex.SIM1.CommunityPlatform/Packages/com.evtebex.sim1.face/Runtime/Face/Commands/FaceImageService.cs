@@ -103,7 +103,7 @@ namespace Evtebex.SIM1.Face.Commands
                 result.UserId = reader.ReadUInt16();
             }
 
-            if (session != null && session.ExpectedLength > 0)
+            if (session.ExpectedLength > 0)
             {
                 await WaitForTransferAsync(session, 20000);
             }
