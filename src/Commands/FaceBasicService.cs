@@ -37,7 +37,7 @@ namespace Evtebex.SIM1.Face.Commands
 
         public Task<Models.FaceReply> SetDemoModeAsync(bool enable)
         {
-            return CommandService.SendCommandAsync((FaceCommandId)254, new[] { enable ? (byte)1 : (byte)0 });
+            return CommandService.SendCommandAsync(FaceCommandId.DemoMode, new[] { enable ? (byte)1 : (byte)0 });
         }
 
         public Task<Models.FaceReply> UpgradeFirmwareAsync()

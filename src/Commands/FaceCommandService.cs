@@ -154,13 +154,13 @@ namespace Evtebex.SIM1.Face.Commands
 
         private void HandlePacket(FacePacket packet)
         {
-            if (packet.MsgId == 0)
+            if (packet.MsgId == (byte)FaceMessageType.Reply)
             {
                 var reply = FaceReply.FromPacket(packet);
                 OnReplyReceived?.Invoke(reply);
                 TryCompletePending(reply);
             }
-            else if (packet.MsgId == 1)
+            else if (packet.MsgId == (byte)FaceMessageType.Note)
             {
                 OnNoteReceived?.Invoke(FaceNote.FromPacket(packet));
             }

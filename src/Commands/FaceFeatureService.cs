@@ -8,9 +8,9 @@ namespace Evtebex.SIM1.Face.Commands
 {
     public sealed class FaceFeatureService : FaceServiceBase
     {
-        private const int MaxDataBytesPerPacket = 246;
+        private const int MaxDataBytesPerPacket = FaceModuleConstants.FeaturePacketSize;
         private const int BulkTimeoutMilliseconds = 10000;
-        private const byte DataPacketMsgId = 250;
+        private const byte DataPacketMsgId = (byte)FaceCommandId.ReadFeature;
 
         private FaceFeatureTransferSession m_Session;
 

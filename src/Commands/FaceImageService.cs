@@ -9,7 +9,7 @@ namespace Evtebex.SIM1.Face.Commands
 {
     public sealed class FaceImageService : FaceServiceBase
     {
-        private const int MaxDataBytesPerPacket = 246;
+        private const int MaxDataBytesPerPacket = FaceModuleConstants.PhotoRegisterMtu;
         private const int BulkTimeoutMilliseconds = 10000;
 
         private readonly Dictionary<FaceCommandId, FaceImageTransferSession> m_Sessions = new Dictionary<FaceCommandId, FaceImageTransferSession>();

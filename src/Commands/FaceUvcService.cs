@@ -6,9 +6,6 @@ namespace Evtebex.SIM1.Face.Commands
 {
     public sealed class FaceUvcService : FaceServiceBase
     {
-        private const byte CommandFaceLocateShow = 181;
-        private const byte CommandDuplicateCheck = 252;
-
         public FaceUvcService(FaceCommandService commandService)
             : base(commandService)
         {
@@ -27,7 +24,7 @@ namespace Evtebex.SIM1.Face.Commands
 
         public Task<FaceReply> SetFaceLocationDisplayAsync(bool visible)
         {
-            return CommandService.SendCommandAsync((FaceCommandId)CommandFaceLocateShow, new[] { (byte)(visible ? 1 : 0) }, 3000);
+            return CommandService.SendCommandAsync(FaceCommandId.SetFaceLocationDisplay, new[] { (byte)(visible ? 1 : 0) }, 3000);
         }
 
         public Task<FaceReply> SetRgbLevelAsync(byte level)
@@ -37,7 +34,7 @@ namespace Evtebex.SIM1.Face.Commands
 
         public Task<FaceReply> SetDuplicateCheckAsync(bool enableCheck)
         {
-            return CommandService.SendCommandAsync((FaceCommandId)CommandDuplicateCheck, new[] { (byte)(enableCheck ? 0 : 1) }, 3000);
+            return CommandService.SendCommandAsync(FaceCommandId.DuplicateCheck, new[] { (byte)(enableCheck ? 0 : 1) }, 3000);
         }
 
         public async Task<bool> ReadDuplicateCheckAsync()

@@ -76,7 +76,7 @@ namespace Evtebex.SIM1.Face.Models
         {
             var reader = new BigEndianByteReader(payload);
             ushort id = reader.ReadUInt16();
-            string name = reader.ReadFixedString(Math.Min(32, reader.Remaining));
+            string name = reader.ReadFixedString(Math.Min(FaceModuleConstants.UserNameSize, reader.Remaining));
             bool admin = reader.Remaining > 0 && reader.ReadByte() != 0;
             return new FaceUserInfo { UserId = id, UserName = name, IsAdmin = admin };
         }
@@ -118,7 +118,7 @@ namespace Evtebex.SIM1.Face.Models
             if (result == null || data == null || data.Length < 2) return;
             var reader = new BigEndianByteReader(data);
             result.UserId = reader.ReadUInt16();
-            result.UserName = reader.ReadFixedString(Math.Min(32, reader.Remaining));
+            result.UserName = reader.ReadFixedString(Math.Min(FaceModuleConstants.UserNameSize, reader.Remaining));
             result.IsAdmin = reader.Remaining > 0 && reader.ReadByte() != 0;
             result.UnlockStatus = reader.Remaining > 0 ? reader.ReadByte() : (byte)0;
         }

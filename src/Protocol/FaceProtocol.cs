@@ -36,13 +36,13 @@ namespace Evtebex.SIM1.Face.Protocol
                 throw new ArgumentOutOfRangeException(nameof(data), "SI-M1 packet data cannot exceed 65535 bytes.");
 
             ushort size = (ushort)data.Length;
-            var bytes = new byte[5 + data.Length + 1];
-            bytes[0] = 0xEF;
-            bytes[1] = 0xAA;
+            var bytes = new byte[FaceModuleConstants.HeaderLength + data.Length + FaceModuleConstants.ChecksumLength];
+            bytes[0] = FaceModuleConstants.SyncWordHigh;
+            bytes[1] = FaceModuleConstants.SyncWordLow;
             bytes[2] = msgId;
             bytes[3] = (byte)(size >> 8);
             bytes[4] = (byte)(size & 0xff);
-            Buffer.BlockCopy(data, 0, bytes, 5, data.Length);
+            Buffer.BlockCopy(data, 0, bytes, FaceModuleConstants.HeaderLength, data.Length);
             bytes[bytes.Length - 1] = CalculateChecksum(msgId, size, data);
             return bytes;
         }
@@ -84,12 +84,12 @@ namespace Evtebex.SIM1.Face.Protocol
                     break;
                 }
                 if (start > 0) _buffer.RemoveRange(0, start);
-                if (_buffer.Count < 5) break;
+                if (_buffer.Count < FaceModuleConstants.HeaderLength) break;
 
                 byte msgId = _buffer[2];
                 ushort size = (ushort)((_buffer[3] << 8) | _buffer[4]);
-                int packetLength = 5 + size + 1;
-                if (packetLength > 65541)
+                int packetLength = FaceModuleConstants.HeaderLength + size + FaceModuleConstants.ChecksumLength;
+                if (packetLength > FaceModuleConstants.MaxPacketSize)
                 {
                     _buffer.RemoveAt(0);
                     continue;
@@ -97,7 +97,7 @@ namespace Evtebex.SIM1.Face.Protocol
                 if (_buffer.Count < packetLength) break;
 
                 var data = new byte[size];
-                if (size > 0) _buffer.CopyTo(5, data, 0, size);
+                if (size > 0) _buffer.CopyTo(FaceModuleConstants.HeaderLength, data, 0, size);
                 byte received = _buffer[packetLength - 1];
                 byte calculated = FacePacketBuilder.CalculateChecksum(msgId, size, data);
                 if (received == calculated)
@@ -118,7 +118,7 @@ namespace Evtebex.SIM1.Face.Protocol
         {
             for (int i = 0; i < _buffer.Count - 1; i++)
             {
-                if (_buffer[i] == 0xEF && _buffer[i + 1] == 0xAA)
+                if (_buffer[i] == FaceModuleConstants.SyncWordHigh && _buffer[i + 1] == FaceModuleConstants.SyncWordLow)
                     return i;
             }
             return -1;
@@ -126,9 +126,9 @@ namespace Evtebex.SIM1.Face.Protocol
 
         private void KeepTrailingHeaderStart()
         {
-            bool keepLast = _buffer.Count > 0 && _buffer[_buffer.Count - 1] == 0xEF;
+            bool keepLast = _buffer.Count > 0 && _buffer[_buffer.Count - 1] == FaceModuleConstants.SyncWordHigh;
             _buffer.Clear();
-            if (keepLast) _buffer.Add(0xEF);
+            if (keepLast) _buffer.Add(FaceModuleConstants.SyncWordHigh);
         }
     }
 
@@ -209,9 +209,9 @@ namespace Evtebex.SIM1.Face.Protocol
 
         public static byte[] FixedUserName(string userName)
         {
-            var result = new byte[32];
+            var result = new byte[FaceModuleConstants.UserNameSize];
             if (string.IsNullOrEmpty(userName)) return result;
-            var bytes = EncodeUserName(userName, 32);
+            var bytes = EncodeUserName(userName, FaceModuleConstants.UserNameSize);
             Buffer.BlockCopy(bytes, 0, result, 0, Math.Min(result.Length, bytes.Length));
             return result;
         }

@@ -52,7 +52,7 @@ namespace Evtebex.SIM1.Face.Transport
         {
             _isOpen = true;
             EnsureSeedUsers();
-            EnqueueResponse(0x01, new byte[] { 0x00 }); // spontaneous SM_READY
+            EnqueueResponse((byte)FaceMessageType.Note, new[] { (byte)FaceNoteId.Ready }); // spontaneous SM_READY
         }
 
         public override void Close()
@@ -154,27 +154,27 @@ namespace Evtebex.SIM1.Face.Transport
                     Reply(cmd, FaceResultCode.Success, Encoding.ASCII.GetBytes("M1MOCK01" + new string(' ', 24)));
                     break;
                 case FaceCommandId.GetStatus:
-                    Reply(cmd, FaceResultCode.Success, new byte[] { 0x00 });
+                    Reply(cmd, FaceResultCode.Success, new[] { (byte)FaceModuleStatus.Standby });
                     break;
                 case FaceCommandId.ScanQrCode:
                     // Push the string back as a (preceded) spontaneous packet too.
-                    EnqueueResponse(0x01, Concat(new byte[] { 0x0F }, Encoding.ASCII.GetBytes("MOCK-QR-CODE")));
+                    EnqueueResponse((byte)FaceMessageType.Note, Concat(new[] { (byte)FaceNoteId.QrData }, Encoding.ASCII.GetBytes("MOCK-QR-CODE")));
                     Reply(cmd, FaceResultCode.Success, Encoding.ASCII.GetBytes("MOCK-QR-CODE"));
                     break;
                 case FaceCommandId.SnapUploadImage:
                 case FaceCommandId.SnapUploadFaceImage:
                 case FaceCommandId.SnapUploadLargeImage:
                     Reply(cmd, FaceResultCode.Success, BuildLengthPayload(TinyPng.Length, cmd == FaceCommandId.SnapUploadFaceImage ? 1 : 0));
-                    SendChunked((byte)cmd, TinyPng, 1024);
+                    SendChunked((byte)cmd, TinyPng, FaceModuleConstants.ImageUploadPacketSize);
                     break;
                 case FaceCommandId.ReadUsbUvcParameters:
-                    // brightness 32, contrast 8, saturation 80, focus auto
+                    // USB type 32, bitrate 8 Mbps, MJPG quality 80, no mirror or rotation
                     Reply(cmd, FaceResultCode.Success, new byte[] { 0x20, 0x08, 0x50, 0x00 });
                     break;
                 case FaceCommandId.ReadFeature:
                     // DataLen(4) = template length, then the template in 246-byte packets.
                     Reply(cmd, FaceResultCode.Success, BuildLengthPayload(FeatureTemplate.Length, 0));
-                    SendChunked((byte)cmd, FeatureTemplate, 246);
+                    SendChunked((byte)cmd, FeatureTemplate, FaceModuleConstants.FeaturePacketSize);
                     break;
                 default:
                     Reply(cmd, FaceResultCode.Success, Array.Empty<byte>());
@@ -226,7 +226,7 @@ namespace Evtebex.SIM1.Face.Transport
         private static string ParseNameFromProtocolData(byte[] data, int offset)
         {
             if (data == null || data.Length <= offset) return string.Empty;
-            int maxLen = Math.Min(32, data.Length - offset);
+            int maxLen = Math.Min(FaceModuleConstants.UserNameSize, data.Length - offset);
             byte[] nameBytes = new byte[maxLen];
             Buffer.BlockCopy(data, offset, nameBytes, 0, maxLen);
             return FaceProtocolEncoding.DecodeUserName(nameBytes);
@@ -256,16 +256,16 @@ namespace Evtebex.SIM1.Face.Transport
             Reply(FaceCommandId.GetUserInfo, FaceResultCode.Success, BuildUserTail(userId, NameOf(userId), IsAdminOf(userId)));
         }
 
-        // Spontaneous note 0x01 followed by eight zeroed 16-bit fields.
+        // Spontaneous FaceState note followed by eight zeroed 16-bit fields.
         private void PushFaceStateNote()
         {
-            List<byte> d = new List<byte> { 0x01 };
+            List<byte> d = new List<byte> { (byte)FaceNoteId.FaceState };
             for (int i = 0; i < 8; i++)
             {
                 d.Add(0x00);
                 d.Add(0x00);
             }
-            EnqueueResponse(0x01, d.ToArray());
+            EnqueueResponse((byte)FaceMessageType.Note, d.ToArray());
         }
 
         private byte[] BuildUserTail(int userId, string name, bool admin, byte trailer = 0)
@@ -301,7 +301,7 @@ namespace Evtebex.SIM1.Face.Transport
 
         private void Reply(FaceCommandId cmd, FaceResultCode result, byte[] tail)
         {
-            EnqueueResponse(0x00, Concat(new byte[] { (byte)cmd, (byte)result }, tail));
+            EnqueueResponse((byte)FaceMessageType.Reply, Concat(new byte[] { (byte)cmd, (byte)result }, tail));
         }
 
         private void EnqueueResponse(byte msgId, byte[] data)
