@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Evtebex.SIM1.Face.Models;
 using Evtebex.SIM1.Face.Protocol;
@@ -24,7 +26,7 @@ namespace Evtebex.SIM1.Face.Commands
         {
             byte[] payload = BuildPayload(admin, userName, direction, timeout);
             var extended = new byte[payload.Length + 3];
-            System.Buffer.BlockCopy(payload, 0, extended, 0, payload.Length);
+            Buffer.BlockCopy(payload, 0, extended, 0, payload.Length);
             extended[payload.Length] = singleFrame ? (byte)1 : (byte)0;
             extended[payload.Length + 1] = duplicateCheck ? (byte)0 : (byte)1;
             extended[payload.Length + 2] = 0;
@@ -37,7 +39,7 @@ namespace Evtebex.SIM1.Face.Commands
 
         public async Task<FaceEnrollResult> EnrollSnapFaceImageAsync(bool admin, string userName)
         {
-            var payload = new System.Collections.Generic.List<byte>();
+            var payload = new List<byte>();
             payload.Add(admin ? (byte)1 : (byte)0);
             payload.AddRange(FaceProtocolEncoding.FixedUserName(userName));
             payload.Add(0);
@@ -60,7 +62,7 @@ namespace Evtebex.SIM1.Face.Commands
 
         private static byte[] BuildPayload(bool admin, string userName, FaceDirection direction, byte timeout)
         {
-            var payload = new System.Collections.Generic.List<byte>();
+            var payload = new List<byte>();
             payload.Add(admin ? (byte)1 : (byte)0);
             payload.AddRange(FaceProtocolEncoding.FixedUserName(userName));
             payload.Add((byte)direction);

@@ -35,8 +35,7 @@ namespace Evtebex.SIM1.Face.Commands
 
             FaceReply reply = await CommandService.SendCommandAsync(FaceCommandId.ReadFeature, payload.ToArray(), BulkTimeoutMilliseconds);
             BigEndianByteReader reader = new BigEndianByteReader(reply.Data, 0);
-            int length = reader.Remaining >= 4 ? (int)reader.ReadUInt32() : 0;
-            m_Session.ExpectedLength = length;
+            m_Session.ExpectedLength = reader.Remaining >= 4 ? (int)reader.ReadUInt32() : 0;
 
             await WaitForTransferAsync(m_Session, BulkTimeoutMilliseconds);
             return m_Session.IsComplete ? m_Session.ToArray() : Array.Empty<byte>();

@@ -93,8 +93,7 @@ namespace Evtebex.SIM1.Face.Commands
             if (reply.Data.Length >= 4)
             {
                 BigEndianByteReader reader = new BigEndianByteReader(reply.Data, 0);
-                int expectedLength = (int)reader.ReadUInt32();
-                session.ExpectedLength = expectedLength;
+                session.ExpectedLength = (int)reader.ReadUInt32();
             }
 
             if (reply.Data.Length >= 6)

@@ -47,7 +47,7 @@ namespace Evtebex.SIM1.Face.Commands
                 ushort count = twoByteCount ? reader.ReadUInt16() : reader.ReadByte();
                 for (int i = 0; i < count && reader.Remaining >= 2; i++)
                 {
-                    result.Add((int)reader.ReadUInt16());
+                    result.Add(reader.ReadUInt16());
                 }
 
                 if (count < 100)

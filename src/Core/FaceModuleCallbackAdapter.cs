@@ -40,17 +40,17 @@ namespace Evtebex.SIM1.Face.Core
 
         public void Close(Action success, Action<string> error)
         {
-            RunTask(async () => await faceManager.CloseAsync(), success, error);
+            RunTask(faceManager.CloseAsync, success, error);
         }
 
         public void Shutdown(Action success, Action<string> error)
         {
-            RunTask(async () => await faceManager.ShutdownAsync(), success, error);
+            RunTask(faceManager.ShutdownAsync, success, error);
         }
 
         public void StopFaceOperation(Action success, Action<string> error)
         {
-            RunTask(async () => await faceManager.StopFaceOperationAsync(), success, error);
+            RunTask(faceManager.StopFaceOperationAsync, success, error);
         }
 
         public void SendRawBytes(byte[] bytes, Action success, Action<string> error)
@@ -60,7 +60,7 @@ namespace Evtebex.SIM1.Face.Core
 
         public void WaitReady(int timeoutMs, Action success, Action<string> error)
         {
-            RunTask(async () => await faceManager.WaitReadyAsync(timeoutMs), success, error);
+            RunTask(() => faceManager.WaitReadyAsync(timeoutMs), success, error);
         }
 
         public void ProbeReadyByStatus(Action<FaceModuleStatus> success, Action<string> error)
@@ -120,24 +120,19 @@ namespace Evtebex.SIM1.Face.Core
 
         public void StopAutoVerify(byte timeout, Action<FaceAutoVerifyControlResult> success, Action<string> error)
         {
-            RunTaskWithResult(() => StopAutoVerifyCoreAsync(timeout), success, error);
+            RunTaskWithResult(() => faceManager.StopAutoVerifyAsync(timeout), success, error);
         }
 
         private async Task<FaceReply> SetAutoVerifyAsync(bool enable, byte timeout)
         {
             FaceAutoVerifyControlResult result = enable
                 ? await faceManager.StartAutoVerifyAsync(timeout)
-                : await StopAutoVerifyCoreAsync(timeout);
+                : await faceManager.StopAutoVerifyAsync(timeout);
             return new FaceReply
             {
                 Mid = FaceCommandId.Verify,
                 ResultCode = result.ResultCode
             };
-        }
-
-        private async Task<FaceAutoVerifyControlResult> StopAutoVerifyCoreAsync(byte timeout)
-        {
-            return await faceManager.StopAutoVerifyAsync(timeout);
         }
 
         public void Enroll(bool admin, string userName, FaceDirection direction, byte timeout, Action<FaceEnrollResult> success, Action<string> error)
@@ -336,35 +331,26 @@ namespace Evtebex.SIM1.Face.Core
             FaceModuleMainThreadDispatcher.Post(success);
         }
 
-        private static void PostResult<T>(Action<T> callback, T value)
+        private static void PostResult<T>(Action<T> success, T result)
         {
-            Action<T> success = callback;
-            T result = value;
             if (success == null)
                 return;
             FaceModuleMainThreadDispatcher.Post(() => success(result));
         }
 
-        private static void PostError(Action<string> callback, Exception exception)
+        private static void PostError(Action<string> error, Exception exception)
         {
-            Action<string> error = callback;
             if (error == null)
                 return;
             string message = exception.Message;
             FaceModuleMainThreadDispatcher.Post(() => error(message));
         }
 
-        private static Action<int, int> WrapProgress(Action<int, int> callback)
+        private static Action<int, int> WrapProgress(Action<int, int> progress)
         {
-            Action<int, int> progress = callback;
             if (progress == null)
                 return null;
-            return (sentValue, totalValue) =>
-            {
-                int sent = sentValue;
-                int total = totalValue;
-                FaceModuleMainThreadDispatcher.Post(() => progress(sent, total));
-            };
+            return (sent, total) => FaceModuleMainThreadDispatcher.Post(() => progress(sent, total));
         }
     }
 }
