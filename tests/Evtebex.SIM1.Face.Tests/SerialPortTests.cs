@@ -11,7 +11,7 @@ using Xunit;
 namespace Evtebex.SIM1.Face.Tests
 {
     /// <summary>The manager over SerialPortTransport, on a pseudo-terminal pair made by socat.</summary>
-    public class SerialJobTests
+    public class SerialPortTests
     {
         [Fact]
         public void SerialConnection_CarriesNotesAndRawBytes_TypedCommandsStopAtTheLicenceCheck_AndReadErrorsArriveInAFrame()

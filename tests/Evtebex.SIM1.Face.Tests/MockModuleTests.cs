@@ -8,8 +8,8 @@ using Xunit;
 
 namespace Evtebex.SIM1.Face.Tests
 {
-    /// <summary>The jobs of the SDK, through FaceModuleCallbackAdapter on the mock module.</summary>
-    public class ModuleJobTests
+    /// <summary>The SDK's commands, through FaceModuleCallbackAdapter on the mock module.</summary>
+    public class MockModuleTests
     {
         private static byte[] SentPayload(FaceHost host) => host.Mock.LastSentBytes.Skip(5).SkipLast(1).ToArray();
 
